@@ -23,16 +23,41 @@ namespace Testes
             Directory.CreateDirectory(pasta);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", pasta);
 
-            Executar(pasta, "openssl", "req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -days 3 -subj \"/CN=Empresa Teste\" -addext keyUsage=digitalSignature");
             Executar(pasta, "openssl", "req -x509 -newkey rsa:2048 -nodes -keyout k2.pem -out c2.pem -days 3 -subj \"/CN=Sem Assinatura\" -addext keyUsage=keyEncipherment");
-            Executar(pasta, "openssl", "pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -inkey k.pem -in c.pem -out c.pfx -passout pass:SENHA");
-            Executar(pasta, "certmgr", "-importKey -c -p SENHA My c.pfx");
+            Adicionar(new X509Certificate2(Path.Combine(pasta, "c2.pem")));
 
-            Certificado = new X509Certificate2(Path.Combine(pasta, "c.pem"));
+            //O Mono não lê de volta a chave privada quando um dos números dela tem um byte a menos
+            //(zero à esquerda), o que acontece com algumas chaves: então fazemos outra.
+            for (int tentativa = 1; !ChavePrivadaLida(); tentativa++)
+            {
+                if (tentativa > 5)
+                    throw new Exception("O Mono não leu a chave privada do certificado de teste.");
+                Executar(pasta, "openssl", "req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -days 3 -subj \"/CN=Empresa Teste\" -addext keyUsage=digitalSignature");
+                Executar(pasta, "openssl", "pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -inkey k.pem -in c.pem -out c.pfx -passout pass:SENHA");
+                Executar(pasta, "certmgr", "-importKey -c -p SENHA My c.pfx");
+                Certificado = new X509Certificate2(Path.Combine(pasta, "c.pem"));
+                Adicionar(Certificado);
+            }
+        }
+
+        private bool ChavePrivadaLida()
+        {
+            if (Certificado == null)
+                return false;
             X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
-            store.Add(Certificado);
-            store.Add(new X509Certificate2(Path.Combine(pasta, "c2.pem")));
+            X509Certificate2 lido = store.Certificates.Find(X509FindType.FindByThumbprint, Certificado.Thumbprint, false)[0];
+            if (!lido.HasPrivateKey)
+                store.Remove(lido);
+            store.Close();
+            return lido.HasPrivateKey;
+        }
+
+        private static void Adicionar(X509Certificate2 certificado)
+        {
+            X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(certificado);
             store.Close();
         }
 
