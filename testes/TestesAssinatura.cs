@@ -152,11 +152,14 @@ namespace Testes
             INFSeUtilPBH nfse = new NFSeUtilPBH();
             StringReader respostas = new StringReader("1\n1\n");
             StringWriter lista = new StringWriter();
+            TextWriter erro = Console.Error;
             Console.SetIn(respostas);
             Console.SetError(lista);
             Retorno codigo;
             nfse.AssinarXML("<Lote/>", out codigo);
             nfse.AssinarXML("<Lote/>", out codigo);
+            //Devolve o Error, para que o que o Mono ou o xunit escrevam depois não se perca.
+            Console.SetError(erro);
 
             Assert.Equal(Retorno.Sucesso, codigo);
             //A segunda resposta não foi lida: a escolha da primeira chamada valeu para a segunda.
