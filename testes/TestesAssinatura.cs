@@ -61,7 +61,7 @@ namespace Testes
             store.Close();
         }
 
-        static void Executar(string pasta, string programa, string argumentos)
+        private static void Executar(string pasta, string programa, string argumentos)
         {
             ProcessStartInfo info = new ProcessStartInfo(programa, argumentos);
             info.WorkingDirectory = pasta;
