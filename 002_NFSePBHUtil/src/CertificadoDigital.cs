@@ -19,11 +19,12 @@ namespace NFSePBHUtil
         public static X509Certificate2 SelecionarPorNome(string Nome)
         {
             X509Certificate2 x509Selecionado = new X509Certificate2();
+            X509Store x509Store = null;
 
             try
             {
                 //Acessando o repositório do usuário.
-                X509Store x509Store = new X509Store("MY", StoreLocation.CurrentUser);
+                x509Store = new X509Store("MY", StoreLocation.CurrentUser);
                 // OpenExistingOnly makes Open fail rather than create the store when it is absent.
                 x509Store.Open(OpenFlags.OpenExistingOnly);
                 //Definindo a coleção de certificados que aponta para o conteúdo do repositório
@@ -55,7 +56,6 @@ namespace NFSePBHUtil
                         x509Selecionado = x509SubjectName[0];
                 }
 
-                x509Store.Close();
                 return x509Selecionado;
             }
             catch (Exception ex)
@@ -63,6 +63,12 @@ namespace NFSePBHUtil
                 // Every failure, including the ones thrown above, is rewrapped with only its
                 // message.
                 throw new CertificadoDigitalException(ex.Message);
+            }
+            finally
+            {
+                //Fecha o repositório também quando a seleção falha.
+                if (x509Store != null)
+                    x509Store.Close();
             }
         }
 
