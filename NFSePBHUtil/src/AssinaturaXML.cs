@@ -34,8 +34,8 @@ namespace NFSePBHUtil
         private static void Assinar(XmlDocument Doc, X509Certificate2 Certificado)
         {
             //Instânciamos a classe com o documento a ser assinado
-            RSACryptoServiceProvider Key = new RSACryptoServiceProvider();
-            SignedXml signedXml = new SignedXml();
+            RSACryptoServiceProvider Key;
+            SignedXml signedXml;
             KeyInfo KeyInfo = new KeyInfo();
 
             //Atribuímos a chave privada ao objeto que assinará o documento.
