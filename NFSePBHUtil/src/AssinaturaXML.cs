@@ -100,9 +100,9 @@ namespace NFSePBHUtil
                 Reference reference;
 
                 if (id != "")
-                    reference = new System.Security.Cryptography.Xml.Reference("#" + id);
+                    reference = new Reference("#" + id);
                 else
-                    reference = new System.Security.Cryptography.Xml.Reference("");
+                    reference = new Reference("");
                 reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
                 reference.AddTransform(new XmlDsigC14NTransform());
                 
